@@ -247,6 +247,8 @@ public static class Delivery {
     } finally { maintenance?.Dispose(); }
   }
 }
+public enum DeliveryStage { Authorising, WaitingForApplication, Downloading, Installing, Complete }
+
 public sealed record DeliveryProgress(DeliveryStage Stage, long CompletedBytes, long TotalBytes) {
     /// <summary>
     /// Clamped to 0–100 and 0 when TotalBytes is zero. For example, 512 of 2048 bytes gives 25.
@@ -266,7 +268,7 @@ public sealed class DeviceProofTransport : IDisposable {
   public DeviceProofTransport(HostedClient authenticatedService, string pinnedAudience) {
     RequestProof.ValidateAudience(pinnedAudience);
     audience = pinnedAudience; service = authenticatedService;
-    signer = new WindowsDeviceSigner("CylerenRendering.Proof." + RequestProof.Hash(Encoding.UTF8.GetBytes(audience)).Substring(0, 32));
+    signer = new WindowsDeviceSigner("ElviFen.Proof." + RequestProof.Hash(Encoding.UTF8.GetBytes(audience)).Substring(0, 32));
   }
   public DevicePublicKey PublicKey => signer.PublicKey;
   public string KeyId => signer.KeyId;

@@ -4,6 +4,8 @@
  */
 namespace Cyleren.Launcher;
 
+public enum AccessDecision { Allowed, Outage, Expired, SessionExpired, Revoked }
+
 public sealed record Validation(
     AccessDecision Decision,
     DateTimeOffset ServerUtc,

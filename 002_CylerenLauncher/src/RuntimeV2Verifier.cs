@@ -41,5 +41,5 @@ public static class RuntimeV2Verifier { static readonly HashSet<string> Fields=n
  /// The current time is IssuedAt plus elapsed, not the local clock; a 120-second window with 25.4
  /// seconds elapsed leaves 94 seconds.
  /// </summary>
- public static Validation Validation(RuntimeV2Claims c,TimeSpan elapsed)=>new(AccessDecision.Allow,System.DateTimeOffset.FromUnixTimeSeconds(c.IssuedAt)+elapsed,(c.EntitlementExpiry is{}e)?System.DateTimeOffset.FromUnixTimeSeconds(e):null,c.CheckSeconds,(int)System.Math.Floor(c.ValidUntil-c.IssuedAt-elapsed.TotalSeconds));
+ public static Validation Validation(RuntimeV2Claims c,TimeSpan elapsed)=>new(AccessDecision.Allowed,System.DateTimeOffset.FromUnixTimeSeconds(c.IssuedAt)+elapsed,(c.EntitlementExpiry is{}e)?System.DateTimeOffset.FromUnixTimeSeconds(e):null,c.CheckSeconds,(int)System.Math.Floor(c.ValidUntil-c.IssuedAt-elapsed.TotalSeconds));
 }

@@ -52,9 +52,9 @@ public static class SessionRecovery
             // Files over 16384 bytes are rejected before any read.
             if (new FileInfo(path).Length > 16_384)
                 throw new InvalidDataException("Invalid local recovery record.");
-            // The bytes returned by LocalProtection.Protect with the flag set to true are zeroed
+            // The bytes returned by WindowsSecurity.Protect with the flag set to true are zeroed
             // after deserialisation, whether it succeeds or fails.
-            var protectedData = LocalProtection.Protect(
+            var protectedData = WindowsSecurity.Protect(
                 await File.ReadAllBytesAsync(path), true);
             try
             {
@@ -78,7 +78,7 @@ public static class SessionRecovery
             byte[] plain = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(key);
             try
             {
-                byte[] protectedData = LocalProtection.Protect(plain, false);
+                byte[] protectedData = WindowsSecurity.Protect(plain, false);
                 // The record is written to a uniquely named temporary file and then moved without
                 // overwrite, so a file that already exists at the path is kept and the move
                 // throws. The finally block removes the temporary file in either case.
