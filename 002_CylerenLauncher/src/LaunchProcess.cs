@@ -63,3 +63,16 @@ internal static class LaunchProcess
         _ => $"Windows could not start or verify the application (error {code}). Contact the owner with this status."
     };
 }
+
+// The shell starts whatever a path names, so the elevated start gets the full path of an existing
+// entry point with no link anywhere along it.
+internal static class ProcessImageIdentity
+{
+    internal static string ResolveShellExecutable(string path)
+    {
+        var full = Path.GetFullPath(path);
+        ReleaseSecurity.RejectLinks(full);
+        if (!File.Exists(full)) throw new FileNotFoundException("Application entry point missing.", full);
+        return full;
+    }
+}

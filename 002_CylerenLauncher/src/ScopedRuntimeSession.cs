@@ -418,3 +418,16 @@ public sealed class ScopedRuntimeSession : IDisposable
         requests.Dispose();
     }
 }
+
+/// <summary>
+/// What the launcher hands a started application over its pipe: the protocol, the product and
+/// manifest digest it launched, the runtime secret and the ids of the grant behind it.
+/// </summary>
+public sealed record AppHandoff(int Protocol, string Product, string ManifestDigest, string Secret,
+    string Device, string Account, string Session, string Release, long Epoch, long Generation);
+
+/// <summary>The product and manifest digest the application itself was built and installed as.</summary>
+public sealed record ScopedRuntimeIdentity(string Product, string ManifestDigest);
+
+/// <summary>The backend and the pinned permission keys a runtime session trusts.</summary>
+public sealed record ScopedRuntimeOptions(PublicSettings Backend, IReadOnlyDictionary<string, string> PermissionKeys);
