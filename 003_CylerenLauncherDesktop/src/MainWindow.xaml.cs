@@ -589,7 +589,7 @@ public partial class MainWindow : Window
         if (!releaseNotes.TryGetValue(product, out var notes)) return;
         var dialog = new Window { Owner = this, Title = "What's new", Width = 560, Height = 440, MinWidth = 400, MinHeight = 280, WindowStartupLocation = WindowStartupLocation.CenterOwner, Style = (Style)FindResource(typeof(Window)) };
         var panel = new DockPanel { Margin = new Thickness(24) };
-        var title = new TextBlock { Text = (product == "eft" ? "CylerenEFT" : "CylerenFish") + " " + notes.Version, FontSize = 22, Margin = new Thickness(0, 0, 0, 16) };
+        var title = new TextBlock { Text = ApplicationProducts.Get(product).Name + " " + notes.Version, FontSize = 22, Margin = new Thickness(0, 0, 0, 16) };
         DockPanel.SetDock(title, Dock.Top); panel.Children.Add(title);
         var close = new Button { Content = "Close", HorizontalAlignment = HorizontalAlignment.Right };
         close.Click += (_, _) => dialog.Close();
