@@ -42,7 +42,7 @@ static class TestKit
     {
         var folder = Folder("release");
         Write(folder, "ElviFen.Launcher.exe", "launcher " + sequence);
-        Write(folder, "Bootstrap/ElviFen.Bootstrap.exe", "bootstrap " + sequence);
+        Write(folder, "Bootstrap/ElviFen.Bootstrap.exe", "fixed bootstrap");
         return (folder, await LauncherUpdatePublishing.Create(folder, Audience, sequence, minimum, "1." + sequence, Signer, KeyId));
     }
 
