@@ -95,3 +95,37 @@ public class DeliveryTests
         await Assert.ThrowsAsync<ServiceException>(() => LauncherUpdateDelivery.Stage(offer, Folder(), Audience, Keys));
     }
 }
+
+public class PublishingTests
+{
+    [Fact]
+    public async Task Create_signs_a_folder_and_refuses_private_or_debug_files()
+    {
+        var (folder, signed) = await LauncherRelease(5, 2);
+        var release = LauncherUpdateStore.VerifyEnvelope(signed, Audience, Keys);
+        Assert.Equal((5L, 2L, 2), (release.Sequence, release.MinimumSequence, release.Manifest.Files.Length));
+        Write(folder, "ElviFen.Launcher.pdb", "symbols");
+        await Assert.ThrowsAsync<InvalidDataException>(() => LauncherUpdatePublishing.Create(folder, Audience, 6, 2, "1.6", Signer, KeyId));
+        File.Delete(Path.Combine(folder, "ElviFen.Launcher.pdb"));
+        Write(folder, "Logs/today.txt", "log");
+        await Assert.ThrowsAsync<InvalidDataException>(() => LauncherUpdatePublishing.Create(folder, Audience, 6, 2, "1.6", Signer, KeyId));
+    }
+
+    [Fact]
+    public async Task Upload_and_validate_send_the_admin_operations_and_refuse_a_foreign_storage_origin()
+    {
+        using var backend = new Backend();
+        var (folder, signed) = await LauncherRelease(1);
+        var id = Guid.NewGuid().ToString();
+        using (var user = await backend.SignedIn("user@example.test"))
+            await Assert.ThrowsAsync<ServiceException>(() => LauncherUpdatePublishing.Upload(user, signed, folder, id, Audience, Keys));
+        using var admin = await backend.SignedIn(Backend.Admin);
+        var origin = await Assert.ThrowsAsync<InvalidDataException>(() => LauncherUpdatePublishing.Upload(admin, signed, folder, id, Audience, Keys));
+        Assert.Equal("Invalid upload origin.", origin.Message);
+        using var stop = new CancellationTokenSource();
+        var reports = new List<string>();
+        var progress = new Progress<string>(report => { lock (reports) reports.Add(report); stop.Cancel(); });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => LauncherUpdatePublishing.Validate(admin, signed, id, stop.Token, progress));
+        lock (reports) Assert.Equal("Verified 0/2 stored objects.", reports[0]);
+    }
+}
