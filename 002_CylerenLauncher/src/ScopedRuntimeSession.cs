@@ -195,7 +195,7 @@ public sealed class ScopedRuntimeSession : IDisposable
     public async Task CheckAsync(CancellationToken ct = default)
     {
         // Check and end requests share this one-slot semaphore, and the outer finally releases it
-        // whatever the outcome.
+        // whatever the outcome, unless Dispose has already disposed it.
         await requests.WaitAsync(ct).ConfigureAwait(false);
         try
         {
@@ -367,7 +367,7 @@ public sealed class ScopedRuntimeSession : IDisposable
             lock (gate) transientFailures = Math.Min(3, transientFailures + 1);
             throw;
         }
-        finally { requests.Release(); }
+        finally { try { requests.Release(); } catch (ObjectDisposedException) { } }
     }
 
     /// <summary>
@@ -403,7 +403,7 @@ public sealed class ScopedRuntimeSession : IDisposable
             }, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
         }
-        finally { requests.Release(); }
+        finally { try { requests.Release(); } catch (ObjectDisposedException) { } }
     }
 
     public void Dispose()

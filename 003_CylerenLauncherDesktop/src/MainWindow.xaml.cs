@@ -429,20 +429,20 @@ public partial class MainWindow : Window
         foreach (var b in new[] { download, update, repair, launch }) b.IsEnabled = false;
         var root = Path.Combine(local, "Applications", ApplicationProducts.Get(product).Folder);
         var receiptPath = Path.Combine(root, "installed.json");
-        string? installed = null;
+        string? installed = null, state = "not installed";
         if (File.Exists(receiptPath))
         {
             try { var receipt = JsonSerializer.Deserialize<JsonElement>(await File.ReadAllTextAsync(receiptPath)); var receiptManifest = ReleaseSecurity.Verify(JsonSerializer.Deserialize<SignedManifest>(receipt.GetProperty("manifest"))!, TrustedSigners.Keys); if (receiptManifest.Product == product) installed = receiptManifest.Version; }
-            catch { version.Text = "Installed receipt cannot be authenticated. Repair is required."; }
+            catch { state = "receipt cannot be authenticated. Repair is required"; }
         }
-        launch.Visibility = repair.Visibility = installed is null ? Visibility.Collapsed : Visibility.Visible;
+        launch.Visibility = installed is null ? Visibility.Collapsed : Visibility.Visible; repair.Visibility = File.Exists(receiptPath) ? Visibility.Visible : Visibility.Collapsed;
         update.Visibility = Visibility.Collapsed;
         var entitlement = account.GetProperty("entitlements").EnumerateArray().FirstOrDefault(x => x.GetProperty("product").GetString() == product);
         // Access requires an active account and a permanent entitlement, or one that expires after
         // server_utc. For example, expiry at 10:00 against server time 09:59 grants access, while
         // 10:00 against 10:00 does not.
         var hasEntitlement = account.GetProperty("status").GetString() == "active" && entitlement.ValueKind is not JsonValueKind.Undefined && (entitlement.GetProperty("permanent").GetBoolean() || entitlement.GetProperty("expires_at").GetDateTimeOffset() > account.GetProperty("server_utc").GetDateTimeOffset());
-        if (!hasEntitlement) { version.Text = "Installed: " + (installed ?? "not installed") + " • Access required"; return; }
+        if (!hasEntitlement) { version.Text = "Installed: " + (installed ?? state) + " • Access required"; return; }
         try
         {
             // Only metadata is requested here; the manifest signature is checked against the
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
             var available = release.GetProperty("version").GetString()!; var manifest = ReleaseSecurity.Verify(JsonSerializer.Deserialize<SignedManifest>(release.GetProperty("manifest"))!, TrustedSigners.Keys);
             if (manifest.Product != product || manifest.Version != available) throw new InvalidDataException("Release metadata mismatch.");
             if (!string.IsNullOrWhiteSpace(manifest.ReleaseNotes)) { releaseNotes[product] = (manifest.Version, manifest.ReleaseNotes); notesButton.Visibility = Visibility.Visible; }
-            version.Text = "Installed: " + (installed ?? "not installed") + " • Available: " + available;
+            version.Text = "Installed: " + (installed ?? state) + " • Available: " + available;
             // Download shows only when nothing is installed, and Update only when the installed
             // and available versions differ; for example 1.2.0 installed with 1.3.0 available
             // shows Update.
@@ -460,8 +460,8 @@ public partial class MainWindow : Window
             // receipt file to exist.
             download.IsEnabled = update.IsEnabled = TrustedSigners.Keys.Count > 0; repair.IsEnabled = File.Exists(receiptPath) && TrustedSigners.Keys.Count > 0; launch.IsEnabled = installed is not null && TrustedSigners.Keys.Count > 0;
         }
-        catch (ServiceException) { version.Text = "Installed: " + (installed ?? "not installed") + " • Available version could not be loaded"; launch.IsEnabled = installed is not null && TrustedSigners.Keys.Count > 0; }
-        catch (Exception exception) when (exception is InvalidDataException or System.Security.Cryptography.CryptographicException or JsonException) { version.Text = "Installed: " + (installed ?? "not installed") + " • Available version could not be verified"; launch.IsEnabled = installed is not null && TrustedSigners.Keys.Count > 0; }
+        catch (ServiceException) { version.Text = "Installed: " + (installed ?? state) + " • Available version could not be loaded"; launch.IsEnabled = installed is not null && TrustedSigners.Keys.Count > 0; }
+        catch (Exception exception) when (exception is InvalidDataException or System.Security.Cryptography.CryptographicException or JsonException) { version.Text = "Installed: " + (installed ?? state) + " • Available version could not be verified"; launch.IsEnabled = installed is not null && TrustedSigners.Keys.Count > 0; }
     }
     async void ResetDevice(object s, RoutedEventArgs e) => await Run(async () => { await Service.Api("request_reset", new { reason = ResetReason.Text.Trim() }); await ReadAccount(); Status.Text = "Device reset request submitted for administrator review."; });
     /// <summary>
