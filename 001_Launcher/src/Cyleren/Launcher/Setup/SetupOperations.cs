@@ -52,8 +52,8 @@ internal sealed class SetupOperations
     private static T Read<T>(string path)
     {
         if(new FileInfo(path).Length>12582912) throw new InvalidDataException("Bounded receipt required.");
-        return (JsonSerializer.Deserialize<T>(File.ReadAllText(path)) ?? throw new
-            InvalidDataException("Invalid receipt."))!;
+        return JsonSerializer.Deserialize<T>(File.ReadAllText(path)) ?? throw new
+            InvalidDataException("Invalid receipt.");
     }
 
     private LauncherUpdateRelease Verify(SignedManifest signed)
@@ -203,11 +203,11 @@ internal sealed class SetupOperations
             // MinimumSequence from 5 to 7; a value of 4 or 8 throws before anything is deleted.
             if(selection.HighWater!=release.Sequence || selection.MinimumSequence<release.MinimumSequence ||
                 selection.MinimumSequence>selection.HighWater) throw new InvalidDataException("Selection policy mismatch.");
-            Collect(current.Path,release.Manifest,ref paths);
+            Collect(current.Path,release.Manifest,paths);
             if(selection.Previous is not null)
             {
                 var previous=Stored(selection.Previous);
-                Collect(previous.Path,previous.Release.Manifest,ref paths);
+                Collect(previous.Path,previous.Release.Manifest,paths);
             }
         }
         else
@@ -224,7 +224,7 @@ internal sealed class SetupOperations
                 // "42-" plus 32 hex digits, and other folders stay.
                 if(System.Text.RegularExpressions.Regex.IsMatch(name,
                     "^"+release.Sequence+"-[a-f0-9]{32}$"))
-                { ReleaseSecurity.RejectLinks(path); Collect(path,release.Manifest,ref paths); }
+                { ReleaseSecurity.RejectLinks(path); Collect(path,release.Manifest,paths); }
             }
         }
         // Builds a manifest from the Bootstrap/ entries with the 10-character prefix cut, so
@@ -233,13 +233,13 @@ internal sealed class SetupOperations
         Collect(ReleaseSecurity.Resolve(Store,"bootstrap"),new(1,"launcher",release.Manifest.Version,
             "ElviFen.Bootstrap.exe",release.Manifest.Files.Where(f=>
             f.Path.StartsWith("Bootstrap/",StringComparison.Ordinal))
-            .Select(f=>f with{Path=f.Path[10..]}).ToArray(),null,"standard"),ref paths);
-        Collect(ReleaseSecurity.Resolve(Store,"staging"),release.Manifest,ref paths);
+            .Select(f=>f with{Path=f.Path[10..]}).ToArray(),null,"standard"),paths);
+        Collect(ReleaseSecurity.Resolve(Store,"staging"),release.Manifest,paths);
         // The pending file is the only place a staged-but-never-activated
         // version is named.
         var pendingPath=ReleaseSecurity.Resolve(Store,"pending.json");
         if(File.Exists(pendingPath)) Collect(ReleaseSecurity.Resolve(Store,"staging"),
-            Verify(Read<SignedManifest>(pendingPath)).Manifest,ref paths);
+            Verify(Read<SignedManifest>(pendingPath)).Manifest,paths);
         var sessionPath=ReleaseSecurity.Resolve(Profile,"session.dpapi");
         // Every target is link-checked before the first deletion, so a link found anywhere aborts
         // with nothing removed.
@@ -288,7 +288,7 @@ internal sealed class SetupOperations
     /// removed too.
     /// </summary>
     private static void Collect(string root,Manifest manifest,
-        ref HashSet<string> paths)
+        HashSet<string> paths)
     { foreach(var file in manifest.Files)
         { paths.Add(ReleaseSecurity.Resolve(root,file.Path)); paths.Add(ReleaseSecurity.Resolve(root,file.Path+".download")); } }
 }
