@@ -240,7 +240,7 @@ public static class Delivery {
     await installer.InstallWithCommit(staging, verified, async () => {
       if (seeds.Length > 0) await SeedInstaller.Apply(root, seedStaging, verified, ct);
       if (previousReceipt != null) Installer.AtomicWrite(ReleaseSecurity.Resolve(root, "rollback-receipt.json"), previousReceipt);
-      Installer.AtomicWrite(receipt, Delivery.Receipt(release));
+      Installer.AtomicWrite(receipt, Receipt(release));
     }, ct);
     progress?.Report("Installation verified. Existing user Data preserved.");
     details?.Report(new DeliveryProgress(DeliveryStage.Complete, total, total));

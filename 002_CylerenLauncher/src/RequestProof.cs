@@ -43,7 +43,7 @@ public static class RequestProof {
         if (body.Length > 12582912) throw new InvalidDataException("Proof body too large.");
         // Eleven lines result, from the version tag to the body's hex SHA-256; an empty body still
         // adds the hash of zero bytes.
-        char c = '\n'; return Encoding.UTF8.GetBytes(string.Join(c, "RR-PROOF-1", scope.Audience, "POST", "/functions/v1/launcher", scope.Account, scope.Session, scope.KeyId, scope.Operation, challenge.Id, challenge.Nonce, Hash(body)));
+        return Encoding.UTF8.GetBytes(string.Join('\n', "RR-PROOF-1", scope.Audience, "POST", "/functions/v1/launcher", scope.Account, scope.Session, scope.KeyId, scope.Operation, challenge.Id, challenge.Nonce, Hash(body)));
     }
     /// <remarks>
     /// Signs the transcript after checking that the key matches the scope's key id.

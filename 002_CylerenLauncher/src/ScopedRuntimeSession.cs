@@ -238,7 +238,7 @@ public sealed class ScopedRuntimeSession : IDisposable
                     launch_epoch = handoff.Epoch,
                     expected_generation = nextGeneration - 1
                 }
-                : (object)new
+                : new
             {
                 secret = current,
                 device = handoff.Device,
@@ -276,7 +276,7 @@ public sealed class ScopedRuntimeSession : IDisposable
             try
             {
                 var document = await response.Content
-                    .ReadFromJsonAsync<System.Text.Json.JsonElement>(ct)
+                    .ReadFromJsonAsync<JsonElement>(ct)
                     .ConfigureAwait(false);
                 var denial = document.GetProperty("decision").GetString();
                 // A deny must parse case-sensitively to a defined member other than Allowed or
