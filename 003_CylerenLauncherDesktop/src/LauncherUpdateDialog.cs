@@ -25,7 +25,7 @@ internal sealed class LauncherUpdateDialog : Window
     private readonly TextBlock status = new() { Text = "Checking for launcher updates…", TextWrapping = TextWrapping.Wrap, Margin=new Thickness(0,12,0,16) };
     private readonly TextBlock version = new() { TextWrapping = TextWrapping.Wrap, Margin=new Thickness(0,0,0,12) };
     private readonly Button check = new() { Content = "Check for updates" };
-    private readonly Button later = new() { Content = "Close" };
+    private readonly Button close = new() { Content = "Close" };
     private readonly string root;
     /// <summary>
     /// working blocks re-entry and closing. prepared becomes true only when Check has matched
@@ -59,13 +59,13 @@ internal sealed class LauncherUpdateDialog : Window
         panel.Children.Add(status);
         panel.Children.Add(new TextBlock { Text="Your applications, profiles and settings are kept. Applying closes only this launcher; EFT and Fish can keep running.", Style=(Style)FindResource("Muted"), Margin=new Thickness(0,0,0,16) });
         var actions = new WrapPanel();
-        foreach (var button in new[] { check, later }) actions.Children.Add(button);
+        foreach (var button in new[] { check, close }) actions.Children.Add(button);
         panel.Children.Add(actions);
         Content = panel;
         check.Style = (Style)FindResource("PrimaryButton");
         // In offline preview the button does nothing, so the preview never reaches the service.
         check.Click += async (_, _) => { if (!offlinePreview) await Work(available is null ? Check : Automatic); };
-        later.Click += (_,_) => Close();
+        close.Click += (_,_) => Close();
         // Any close attempt, including the title-bar button, is refused while an action is
         // running.
         Closing += (_,e) => { if (working) e.Cancel = true; };
@@ -87,7 +87,7 @@ internal sealed class LauncherUpdateDialog : Window
         // A second click while an action is still awaited returns at once, so actions never
         // overlap.
         if (working) return;
-        working = true; foreach (var button in new[]{check,later}) button.IsEnabled = false;
+        working = true; foreach (var button in new[]{check,close}) button.IsEnabled = false;
         try { await action(); } 
         catch (ServiceException unavailable) { status.Text = unavailable.Message; }
         catch (HttpRequestException) { status.Text = "The update service could not be reached. Retry later; your installed launcher is unchanged."; }
@@ -99,7 +99,7 @@ internal sealed class LauncherUpdateDialog : Window
             // and overwrites the action's status text.
             try { if (ApprovedHelperPath is null) await save(); }
             catch { status.Text = "Your sign-in could not be saved. Sign in again before applying an update."; prepared = false; }
-            working = false; foreach (var button in new[]{check,later}) button.IsEnabled = true;
+            working = false; foreach (var button in new[]{check,close}) button.IsEnabled = true;
         }
     }
 
@@ -196,5 +196,5 @@ internal sealed class LauncherUpdateDialog : Window
     /// This is the same file LauncherUpdateSession reads, since its SessionProfile is also
     /// Launcher.
     /// </summary>
-    private static bool RememberedSession() => File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ElviFen","Launcher","session.dpapi"));
+    private static bool RememberedSession() => File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ElviFen",LauncherUpdateSession.SessionProfile,"session.dpapi"));
 }

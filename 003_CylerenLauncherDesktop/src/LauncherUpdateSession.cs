@@ -20,11 +20,11 @@ internal static class LauncherUpdateSession
     internal static async Task FreshPolicy(SignedManifest signed,CancellationToken ct)
     {
         var path=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ElviFen",SessionProfile,"session.dpapi");
-        var encrypted=WindowsSecurity.Protect(File.ReadAllBytes(path),true);
+        var decrypted=WindowsSecurity.Protect(File.ReadAllBytes(path),true);
         AuthSession session;
         // The decoded buffer is zeroed whether or not deserialization succeeds.
-        try { session=JsonSerializer.Deserialize<AuthSession>(encrypted)??throw new InvalidDataException(); }
-        finally { CryptographicOperations.ZeroMemory(encrypted); }
+        try { session=JsonSerializer.Deserialize<AuthSession>(decrypted)??throw new InvalidDataException(); }
+        finally { CryptographicOperations.ZeroMemory(decrypted); }
         using var client=new HostedClient(JsonSerializer.Deserialize<PublicSettings>(ReadPublic())!) { Session=session };
         try
         {

@@ -105,10 +105,9 @@ public partial class MainWindow : Window
                 restoringSavedSession = true;
                 RecordSessionRestore("restoring");
                 Remember.IsChecked = true;
-                var dialogClient = client!;
                 // The same WindowsSecurity.Protect helper is called here with true on the bytes
                 // read back, and with false in SaveSession when they are written.
-                dialogClient.Session = JsonSerializer.Deserialize<AuthSession>(WindowsSecurity.Protect(await File.ReadAllBytesAsync(SessionPath), true));
+                client!.Session = JsonSerializer.Deserialize<AuthSession>(WindowsSecurity.Protect(await File.ReadAllBytesAsync(SessionPath), true));
                 // A GET to the user endpoint with the restored session checks that the server
                 // still accepts it before any account data is asked for.
                 await client!.Send("auth/v1/user", new { }, true, HttpMethod.Get);
